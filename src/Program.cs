@@ -4,7 +4,7 @@ using Ignite.SimServer;
 
 var options = SimOptions.Parse(args);
 var world = new SimWorld(options);
-// Cancelling this token ends every loop; the Pause helper and the accept call both observe it.
+// Cancelling this token ends every loop; the Pause helper, the accept call and the console read observe it.
 using var shutdown = new CancellationTokenSource();
 
 SimLog.Info($"Ignite simulated dedicated server starting (pid {Environment.ProcessId})");
@@ -187,7 +187,7 @@ async Task ConsoleLoop()
 {
     while (!shutdown.IsCancellationRequested)
     {
-        string? line = await Task.Run(Console.In.ReadLineAsync, shutdown.Token).ConfigureAwait(false);
+        string? line = await Task.Run(Console.In.ReadLineAsync, shutdown.Token).WaitAsync(shutdown.Token).ConfigureAwait(false);
 
         if (line == null)
             break; // redirected stdin reached EOF; the process keeps serving until told to stop
@@ -212,7 +212,7 @@ bool Dispatch(string verb, string rest)
     switch (verb)
     {
         case "help":
-            SimLog.Info("commands: help status players say chat kick ban unban banlist save stop");
+            SimLog.Info("commands: help status players promote say chat kick ban unban banlist save stop");
             return true;
         case "status":
             SimLog.Info(world.Status());

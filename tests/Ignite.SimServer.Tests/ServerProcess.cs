@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 
 namespace Ignite.SimServer.Tests;
 
@@ -85,6 +86,12 @@ internal sealed class ServerProcess : IDisposable
         seen.AddRange(lines.GetConsumingEnumerable());
         return process.ExitCode;
     }
+
+    /// <summary>Sends SIGINT, what Ctrl+C in a terminal sends.</summary>
+    public void Interrupt() => Assert.Equal(0, kill(process.Id, 2));
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int kill(int pid, int signal);
 
     public bool HasExited => process.HasExited;
 

@@ -11,13 +11,24 @@ public sealed class ServerTests
         using var server = new ServerProcess();
         server.WaitFor("Server ready");
         server.Send("help");
-        server.WaitFor("commands: help");
+        Assert.Contains(" promote ", server.WaitFor("commands: help"));
         server.Send("stop");
         server.WaitFor("Shutting down");
         var saved = server.WaitFor("World saved to ");
         server.WaitFor("Server stopped");
         Assert.Equal(0, server.Exit());
         Assert.True(File.Exists(saved[(saved.IndexOf("World saved to ") + "World saved to ".Length)..]));
+    }
+
+    [Fact]
+    public void CtrlCShutsDownGracefullyWhileStdinStaysOpen()
+    {
+        using var server = new ServerProcess();
+        server.WaitFor("Server ready");
+        server.Interrupt();
+        server.WaitFor("Stop requested (console interrupt)");
+        server.WaitFor("Server stopped");
+        Assert.Equal(0, server.Exit());
     }
 
     [Fact]
