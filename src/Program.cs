@@ -165,8 +165,7 @@ async Task AutosaveLoop()
     {
         if (!await Pause(options.AutosaveSeconds))
             return;
-        var path = world.Save();
-        SimLog.Info($"Autosaved to {path}");
+        SimLog.Info($"Autosaved to {world.Save()}");
     }
 }
 
@@ -375,8 +374,7 @@ foreach (var player in world.Players)
     SimLog.Write(SimLog.LevelPlayer, $"left id={player.PlatformId} name={player.Name} reason=shutdown");
 
 // Saved after the disconnect lines, so the log shows an empty roster before the save.
-var savedPath = world.Save();
-SimLog.Info($"World saved to {savedPath}");
+SimLog.Info($"World saved to {world.Save()}");
 
 listener.Stop();
 SimLog.Info("Server stopped");
